@@ -117,8 +117,8 @@ internal static class MidiMapperSetup {
 	internal static MidiDeviceList GetDevices() {
 		if (devices == null) {
 			devices = new MidiDeviceList();
-			foreach (MidiDevice device in MidiDeviceNative.EnumerateDevices()) {
-				devices.bh(new MidiDevice(device.dp, device.dq, MidiDevice.ProcessorArchitecture.Undefined));
+			foreach (MidiDevice device in DeviceEnumeration.EnumerateDevices()) {
+				devices.AddOrMerge(new MidiDevice(device.Id, device.Name, MidiDevice.TargetArchitecture.Undefined));
 			}
 			if (IsProcess64Bit()) {
 				// running as a 64-bit process, x86 devices are enumerated through the x86 proxy
@@ -128,16 +128,15 @@ internal static class MidiMapperSetup {
 				if (result.ExitCode == 0) {
 					// x86 proxy executed successfully, collect its results and add them to the available ones
 					foreach (string line in result.Output.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)) {
-						string[] parts = line.Split(':');
+						string[] parts = line.Split(new char[] { ':' }, 2);
 						int id;
-						// Proxy lines have the form "id:name", so "3:Synth" gives id 3 and name
-						// "Synth". A line whose name contains a colon splits into more than two
-						// parts and is skipped.
+						// Proxy lines have the form "id:name", split at the first colon only, so
+						// "3:USB MIDI: Port 1" gives id 3 and name "USB MIDI: Port 1".
 						if (parts.Length == 2 && int.TryParse(parts[0], out id)) {
 							string name = parts[1];
 
-							MidiDevice x86Device = new MidiDevice(id, name, MidiDevice.ProcessorArchitecture.x86);
-							devices.bh(x86Device);
+							MidiDevice x86Device = new MidiDevice(id, name, MidiDevice.TargetArchitecture.x86);
+							devices.AddOrMerge(x86Device);
 						}
 					}
 				}
@@ -220,9 +219,9 @@ internal static class MidiMapperSetup {
 		if (!IsWindows8OrLater()) {
 			return RegistrationStatus.OK;
 		}
-		foreach (MidiDevice device in MidiDeviceNative.EnumerateDevices()) {
-			if (ProductName.Equals(device.dq, StringComparison.InvariantCultureIgnoreCase)) {
-				return device.dp == 0 ? RegistrationStatus.OK : RegistrationStatus.WrongID;
+		foreach (MidiDevice device in DeviceEnumeration.EnumerateDevices()) {
+			if (ProductName.Equals(device.Name, StringComparison.InvariantCultureIgnoreCase)) {
+				return device.Id == 0 ? RegistrationStatus.OK : RegistrationStatus.WrongID;
 			}
 		}
 		return RegistrationStatus.Unregistered;

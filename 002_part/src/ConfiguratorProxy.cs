@@ -12,8 +12,7 @@ internal class ConfiguratorProxy {
 			Console.WriteLine("This program must be called by MIDIMapper.Configurator.exe");
 			return 1;
 		}
-		// An empty first argument throws here, since index 0 does not exist.
-		if(Command[0][0] != '/') {
+		if(Command[0].Length == 0 || Command[0][0] != '/') {
 			Console.WriteLine("Bad command line parameters, aborting");
 			return 1;
 		}
