@@ -98,5 +98,6 @@ public class MidiMapperSetupTests {
 		Assert.False(Directory.Exists(nameSpaceKey));
 		Assert.False(Directory.Exists(clsidKey));
 		Assert.Equal(new[] { "Synth A" }, File.ReadAllLines(devices));
+		Assert.Equal(0, run("/unregister"));
 	}
 }
