@@ -123,8 +123,8 @@ internal static class MidiMapperSetup {
 			if (IsProcess64Bit()) {
 				// running as a 64-bit process, x86 devices are enumerated through the x86 proxy
 				ProcessResult result = RunProxyCommand("GetMIDIDevices");
-				// A nonzero exit code, including the 255 returned on timeout, leaves only the
-				// native devices.
+				// A nonzero exit code, including the 255 returned on timeout or failure, leaves only
+				// the native devices.
 				if (result.ExitCode == 0) {
 					// x86 proxy executed successfully, collect its results and add them to the available ones
 					foreach (string line in result.Output.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)) {
@@ -148,29 +148,40 @@ internal static class MidiMapperSetup {
 	internal static string GetSavedMapperName() {
 		// CreateSubKey creates the key if it is absent. An unset value reads back as an empty
 		// string.
-		return Registry.CurrentUser.CreateSubKey(MidiMapKeyPath).GetValue(szPname, string.Empty).ToString();
+		using (RegistryKey key = Registry.CurrentUser.CreateSubKey(MidiMapKeyPath)) {
+			return key.GetValue(szPname, string.Empty).ToString();
+		}
 	}
 
 	internal static void SaveMapperName(string mapperName) {
-		Registry.CurrentUser.CreateSubKey(MidiMapKeyPath).SetValue(szPname, mapperName);
+		using (RegistryKey key = Registry.CurrentUser.CreateSubKey(MidiMapKeyPath)) {
+			key.SetValue(szPname, mapperName);
+		}
 	}
 
 	internal static bool RegisterControlPanel() {
 		try {
 			// Writing to HKLM and HKCR needs administrator rights. Keys written before a failure
 			// are left in place.
-			Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\ControlPanel\NameSpace\" + ShellClsid).SetValue(null, ProductName);
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\ControlPanel\NameSpace\" + ShellClsid)) {
+				key.SetValue(null, ProductName);
+			}
 
-			RegistryKey r = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + ShellClsid);
-			r.SetValue(null, ProductName);
-			r.SetValue("LocalizedString", ProductName);
-			r.SetValue("InfoTip", "Configure the default MIDI device on this computer.");
-			r.SetValue("System.ApplicationName", "GalroVia.MIDIMapper.Configurator");
-			r.SetValue("System.ControlPanel.Category", "2");
+			using (RegistryKey r = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + ShellClsid)) {
+				r.SetValue(null, ProductName);
+				r.SetValue("LocalizedString", ProductName);
+				r.SetValue("InfoTip", "Configure the default MIDI device on this computer.");
+				r.SetValue("System.ApplicationName", "GalroVia.MIDIMapper.Configurator");
+				r.SetValue("System.ControlPanel.Category", "2");
+			}
 			// In a shell icon reference, a negative number after the comma selects a resource by
 			// ID rather than by index.
-			Registry.ClassesRoot.CreateSubKey(@"CLSID\" + ShellClsid + @"\DefaultIcon").SetValue(null, ConfiguratorPath + ",-" + 32512.ToString());
-			Registry.ClassesRoot.CreateSubKey(@"CLSID\" + ShellClsid + @"\Shell\Open\Command").SetValue(null, ConfiguratorPath, RegistryValueKind.ExpandString);
+			using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + ShellClsid + @"\DefaultIcon")) {
+				key.SetValue(null, ConfiguratorPath + ",-" + 32512.ToString());
+			}
+			using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + ShellClsid + @"\Shell\Open\Command")) {
+				key.SetValue(null, ConfiguratorPath, RegistryValueKind.ExpandString);
+			}
 
 			return true;
 		} catch (Exception) {
@@ -250,7 +261,7 @@ internal static class MidiMapperSetup {
 	[DllImport("kernel32.dll", EntryPoint = "GetModuleHandle", CharSet = CharSet.Auto, SetLastError = true)]
 	private static extern IntPtr GetModuleHandle(string moduleName);
 
-	[DllImport("kernel32.dll", BestFitMapping = false, CharSet = CharSet.Auto, EntryPoint = "GetProcAddress", ExactSpelling = true, SetLastError = true)]
+	[DllImport("kernel32.dll", BestFitMapping = false, CharSet = CharSet.Ansi, EntryPoint = "GetProcAddress", ExactSpelling = true, SetLastError = true)]
 	private static extern IntPtr GetProcAddress(IntPtr moduleHandle, string procName);
 
 	[DllImport("kernel32.dll", EntryPoint = "IsWow64Process", SetLastError = true)]
@@ -271,21 +282,23 @@ internal static class MidiMapperSetup {
 					RedirectStandardOutput = true,
 					UseShellExecute = false,
 				};
-				var p = Process.Start(start);
-				// The proxy gets 15 seconds. A timeout yields exit code 255 and empty output.
-				if (p.WaitForExit(15000)) {
-					return new ProcessResult(p.ExitCode, p.StandardOutput.ReadToEnd().Trim());
-				} else {
-					MessageBox.Show("Proxy " + ProxyX86Path + " did not complete its execution, x86 devices won't be enumerated...", "Error executing proxy", MessageBoxButtons.OK, MessageBoxIcon.Error);
-					return new ProcessResult(255, string.Empty);
+				using (var p = Process.Start(start)) {
+					// The proxy gets 15 seconds. A timeout ends it and yields exit code 255 and empty output.
+					if (p.WaitForExit(15000)) {
+						return new ProcessResult(p.ExitCode, p.StandardOutput.ReadToEnd().Trim());
+					} else {
+						p.Kill();
+						MessageBox.Show("Proxy " + ProxyX86Path + " did not complete its execution, x86 devices won't be enumerated...", "Error executing proxy", MessageBoxButtons.OK, MessageBoxIcon.Error);
+						return new ProcessResult(255, string.Empty);
+					}
 				}
 			}
 			MessageBox.Show("Can't find proxy: " + ProxyX86Path, "Error executing proxy", MessageBoxButtons.OK, MessageBoxIcon.Error);
-			// This exception is caught below, which shows a second message and rethrows.
+			// This exception is caught below, which shows a second message and yields exit code 255.
 			throw new FileNotFoundException("Can't find proxy");
 		} catch (Exception ex) {
 			MessageBox.Show( "Error executing command \"" + command + ' ' + arguments + "\" through x86 proxy: " + ex.Message, "Error executing proxyx86 ", MessageBoxButtons.OK, MessageBoxIcon.Error);
-			throw;
+			return new ProcessResult(255, string.Empty);
 		}
 	}
 
