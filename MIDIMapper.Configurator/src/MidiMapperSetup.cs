@@ -36,7 +36,7 @@ internal static class MidiMapperSetup {
 
 	#region PRIVATE
 
-	private static readonly string ConfiguratorPath = Path.Combine(Application.StartupPath, "MIDIMapper.Configurator.exe");
+	private static readonly string ConfiguratorPath = Path.Combine(Application.StartupPath, ConfiguratorExeName);
 
 	private static readonly string ProxyX86Path;
 
@@ -81,7 +81,7 @@ internal static class MidiMapperSetup {
 			} else {
 				// the executable is 32-bit, check if there's the kernel32.dll!IsWow64Process exported function
 				bool isWow64 = false;
-				// if so, check if we're running on 64-bita architecture via WoW64
+				// if so, check if we're running on 64-bit architecture via WoW64
 				isRunningOn64BitOs = ModuleExportExists("kernel32.dll", "IsWow64Process") && IsWow64Process(Process.GetCurrentProcess().Handle, out isWow64) && isWow64;
 			}
 		}
