@@ -5,7 +5,7 @@ internal class MidiDevice {
 
 	private readonly Int32 id;
 	private readonly string name;
-	private TargetArchitecture _Architecture;
+	private TargetArchitecture architecture;
 
 	public int Id {
 		get { return this.id; }
@@ -17,10 +17,10 @@ internal class MidiDevice {
 
 	public TargetArchitecture Architecture {
 		get {
-			return this._Architecture;
+			return this.architecture;
 		}
 		set {
-			this._Architecture = value;
+			this.architecture = value;
 		}
 	}
 
@@ -29,7 +29,7 @@ internal class MidiDevice {
 		this.name = name;
 		// Undefined falls back to the running process's bitness: pointer size 8 gives x64,
 		// anything else x86.
-		this._Architecture = arch == TargetArchitecture.Undefined ? (IntPtr.Size == 8 ? TargetArchitecture.x64 : TargetArchitecture.x86) : arch;
+		this.architecture = arch == TargetArchitecture.Undefined ? (IntPtr.Size == 8 ? TargetArchitecture.x64 : TargetArchitecture.x86) : arch;
 	}
 
 	public override string ToString() {
