@@ -30,15 +30,15 @@ internal class DeviceEnumeration
 
 	internal static IEnumerable<MidiDevice> EnumerateDevices()
 	{
-		uint res = MidiOutGetNumDevs();
+		uint count = MidiOutGetNumDevs();
 		// Every device is tagged with this process's bitness, taken once before the loop.
 		MidiDevice.TargetArchitecture arch = IntPtr.Size == 8 ? MidiDevice.TargetArchitecture.x64 : MidiDevice.TargetArchitecture.x86;
-		for (UInt32 i = 0; i < res; ++i)
+		for (UInt32 i = 0; i < count; ++i)
 		{
 			DeviceCaps caps = default(DeviceCaps);
 			// Passing the marshaled struct size lets the call fill the whole record; its result is
 			// not checked.
-			MidiOutGetDevCaps((UIntPtr)(ulong)i, ref caps, (UInt32)Marshal.SizeOf(typeof(DeviceCaps)));
+			MidiOutGetDevCaps((UIntPtr)i, ref caps, (UInt32)Marshal.SizeOf(typeof(DeviceCaps)));
 			// The loop index is the device number, so Id runs from 0 to count minus 1.
 			yield return new MidiDevice((Int32)i, caps.Name, arch);
 		}
